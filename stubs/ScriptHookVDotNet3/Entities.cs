@@ -1,5 +1,4 @@
 // STAND-IN di ScriptHookVDotNet v3 / GTA V: non è la libreria vera, solo ciò che la mod chiama.
-using System;
 using GTA.Math;
 
 namespace GTA

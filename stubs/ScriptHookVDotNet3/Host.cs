@@ -36,7 +36,7 @@ namespace GTA
         public static int GameTime { get; private set; }
         public static float GroundZ { get; private set; }
         /// <summary>Il giocatore vede ciò che sta entro questa distanza.</summary>
-        public static float ViewDistance { get; set; }
+        public static float ViewDistance { get; private set; }
         public static Ped PlayerPed { get; set; }
 
         /// <summary>Mondo nuovo e piatto, senza strade né entità.</summary>
