@@ -139,10 +139,10 @@ namespace GTA
     {
         private Vehicle vehicle;
         private int seatIndex;
-        internal Vector3? walkTo;
-        internal float walkRatio, walkHeading;
-        internal Vehicle enterVehicle;
-        internal VehicleSeat enterSeat;
+        private Vector3? walkTo;
+        private float walkRatio, walkHeading;
+        private Vehicle enterVehicle;
+        private VehicleSeat enterSeat;
         internal bool scenario;
         internal int speechUntil;
 
