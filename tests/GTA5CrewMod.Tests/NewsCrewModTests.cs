@@ -13,6 +13,8 @@ using Xunit;
 public class NewsCrewModTests
 {
     private static readonly Vector3 Node = new Vector3(40f, 0f, 30f); // nodo stradale accanto a car
+    // sedili di autista, reporter, cameraman 1 e 2
+    private static readonly VehicleSeat[] Seats = { VehicleSeat.Driver, VehicleSeat.Passenger, VehicleSeat.LeftRear, VehicleSeat.RightRear };
     private Vehicle car, car2;
 
     public NewsCrewModTests() => Lay(true);
@@ -49,8 +51,7 @@ public class NewsCrewModTests
     {
         wreck.Health = 0;
         Assert.True(RunUntil(() => Van != null, 1000));
-        return new[] { VehicleSeat.Driver, VehicleSeat.Passenger, VehicleSeat.LeftRear, VehicleSeat.RightRear }
-            .Select(Van.GetPedOnSeat).ToArray();
+        return Seats.Select(Van.GetPedOnSeat).ToArray();
     }
 
     /// <summary>I punti attesi attorno al relitto: reporter, cameraman 1, cameraman 2.</summary>
@@ -188,8 +189,7 @@ public class NewsCrewModTests
         Assert.True(RunUntil(() => Calls(Hash.TASK_ENTER_VEHICLE).Any()));
         crew[3].Position = van.Position + new Vector3(0f, 1f, 0f); // cameraman 2 risale per primo
         Assert.True(RunUntil(() => Calls(Hash.TASK_VEHICLE_DRIVE_WANDER).Any(), 10000));
-        Assert.Equal(crew, new[] { VehicleSeat.Driver, VehicleSeat.Passenger, VehicleSeat.LeftRear, VehicleSeat.RightRear }
-            .Select(van.GetPedOnSeat));
+        Assert.Equal(crew, Seats.Select(van.GetPedOnSeat));
         Assert.True(RunUntil(() => !van.Exists(), 90000));
         Assert.True(van.Position.DistanceTo(Host.PlayerPed.Position) > 200f);
         Assert.True(crew.All(p => !p.Exists()) && Host.Blips.Count == 0);
