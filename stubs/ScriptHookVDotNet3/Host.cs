@@ -112,9 +112,9 @@ namespace GTA
         internal static object Native(Hash hash, object[] a)
         {
             Log.Add((hash, a));
-            Ped p = a.Length > 0 ? a[0] as Ped : null;
-            Vehicle v = a.Length > 1 ? a[1] as Vehicle : null;
             Entity e = a.Length > 0 ? a[0] as Entity : null;
+            Ped p = e as Ped;
+            Vehicle v = a.Length > 1 ? a[1] as Vehicle : null;
             switch (hash)
             {
                 case Hash.IS_SPHERE_VISIBLE: return Sees(V(a, 0), F(a[3]));
