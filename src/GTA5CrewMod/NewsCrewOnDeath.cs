@@ -263,20 +263,20 @@ public class NewsCrewMod : Script
 
         roadNode = node;
         float rad = nodeHead * (float)Math.PI / 180f;
-        Vector3 perp = new Vector3(-(float)Math.Sin(rad), (float)Math.Cos(rad), 0f);
+        Vector3 roadDir = new Vector3(-(float)Math.Sin(rad), (float)Math.Cos(rad), 0f);
 
         Vector3 playerPos = Game.Player.Character.Position;
         float[] factors = { 1f, 0.8f, 1.25f, 0.6f };
         int[] sides = { 1, -1 };
-        Vector3 mustFallback = Vector3.Zero;
-        bool mustFound = false;
+        Vector3 fallback = Vector3.Zero;
+        bool fallbackFound = false;
 
         foreach (float f in factors)
         {
             foreach (int side in sides)
             {
                 float dist = baseDist * f;
-                Vector3 cand = node + perp * (dist * side);
+                Vector3 cand = node + roadDir * (dist * side);
 
                 OutputArgument oP = new OutputArgument();
                 OutputArgument oH = new OutputArgument();
@@ -305,18 +305,18 @@ public class NewsCrewMod : Script
                     spawnHead = HeadingTo(r, node);
                     return true;
                 }
-                if (!mustFound)
+                if (!fallbackFound)
                 {
-                    mustFallback = r;
-                    mustFound = true;
+                    fallback = r;
+                    fallbackFound = true;
                 }
             }
         }
 
-        if (mustFound)
+        if (fallbackFound)
         {
-            spawn = mustFallback;
-            spawnHead = HeadingTo(mustFallback, node);
+            spawn = fallback;
+            spawnHead = HeadingTo(fallback, node);
             return true;
         }
         return false;
