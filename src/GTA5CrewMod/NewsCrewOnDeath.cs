@@ -407,15 +407,15 @@ public class NewsCrewMod : Script
 
         // equipaggio: autista uomo d'affari, reporter donna, due cameraman
         Model drvModel = new Model(PedHash.Business01AMM);
-        Model repPed = new Model(PedHash.Business01AFY);
+        Model repModel = new Model(PedHash.Business01AFY);
 
         Model drvPick = LoadModel(drvModel, "a_m_m_business_01");
         driver = van.CreatePedOnSeat(VehicleSeat.Driver, drvPick);
-        Model repPick = LoadModel(repPed, "a_f_y_business_02", "a_f_y_business_04", "a_f_y_business_01");
+        Model repPick = LoadModel(repModel, "a_f_y_business_02", "a_f_y_business_04", "a_f_y_business_01");
         reporter = MakePed(VehicleSeat.Passenger, repPick);
-        Model camPed = LoadModel(drvModel, "u_m_y_paparazzi", "a_m_y_business_02");
-        cam1 = MakePed(VehicleSeat.LeftRear, camPed);
-        cam2 = MakePed(VehicleSeat.RightRear, camPed);
+        Model camPick = LoadModel(drvModel, "u_m_y_paparazzi", "a_m_y_business_02");
+        cam1 = MakePed(VehicleSeat.LeftRear, camPick);
+        cam2 = MakePed(VehicleSeat.RightRear, camPick);
 
         if (!Exists(driver) || !Exists(cam1) || !Exists(cam2) || !Exists(reporter))
         {
@@ -435,7 +435,7 @@ public class NewsCrewMod : Script
         Protect(driver); Protect(cam1); Protect(cam2); Protect(reporter);
         drvPick.MarkAsNoLongerNeeded();
         repPick.MarkAsNoLongerNeeded();
-        camPed.MarkAsNoLongerNeeded();
+        camPick.MarkAsNoLongerNeeded();
 
         if (viaRoad)
         {
@@ -551,10 +551,10 @@ public class NewsCrewMod : Script
             else stuckSince = 0;
 
             bool nearDest = toTarget < 16f && slow;
-            bool fuoriZona2 = stuckSince != 0 && (Now - stuckSince) > 3000 && dWreck < 100f;
-            bool noProgress2 = dt > 13000;
+            bool stuckNearWreck = stuckSince != 0 && (Now - stuckSince) > 3000 && dWreck < 100f;
+            bool noProgress = dt > 13000;
 
-            if (nearDest || fuoriZona2 || noProgress2)
+            if (nearDest || stuckNearWreck || noProgress)
             {
                 Function.Call(Hash.TASK_VEHICLE_TEMP_ACTION, driver, van, 6, 3000); // frenata/stop controllati
                 state = State.Stopping;
@@ -797,8 +797,8 @@ public class NewsCrewMod : Script
 
         if ((Now - stateStart) > FilmDurationMs)
         {
-            Ped[] idles = { cam1, cam2, reporter };
-            foreach (Ped p in idles)
+            Ped[] onFoot = { cam1, cam2, reporter };
+            foreach (Ped p in onFoot)
             {
                 Function.Call(Hash.TASK_CLEAR_LOOK_AT, p);
             }
@@ -907,8 +907,8 @@ public class NewsCrewMod : Script
         bool forced = (Now - stateStart) > 40000;
         if (!allIn && forced)
         {
-            Ped[] need = { cam1, cam2, reporter };
-            foreach (Ped p in need)
+            Ped[] onFoot = { cam1, cam2, reporter };
+            foreach (Ped p in onFoot)
             {
                 if (!p.IsInVehicle(van)) p.SetIntoVehicle(van, VehicleSeat.Any);
             }
