@@ -510,7 +510,7 @@ public class NewsCrewMod : Script
                 Function.Call(Hash.SET_VEHICLE_ON_GROUND_PROPERLY, van);
                 awaitingCollision = false;
                 IssueDrive();
-                driveBegin = Game.GameTime;
+                driveBegin = Now;
             }
             return;
         }
@@ -518,7 +518,7 @@ public class NewsCrewMod : Script
         float toTarget = van.Position.DistanceTo(driveTarget);
         float dWreck = van.Position.DistanceTo(wreckPos);
         bool slow = van.Speed < 0.6f;
-        int dt = Game.GameTime - driveBegin;
+        int dt = Now - driveBegin;
 
         if (!slowedDown && toTarget < 70f)
         {
@@ -850,7 +850,7 @@ public class NewsCrewMod : Script
             {
                 Function.Call(Hash.TASK_STAND_STILL, p, -1);
             }
-            float dh = Math.Abs((((p.Heading - heading + 540f) % 360f) - 180f));
+            float dh = Math.Abs(((p.Heading - heading + 540f) % 360f) - 180f);
             if (dh > 25f) p.Heading = heading;
         }
     }
