@@ -69,7 +69,6 @@ public class NewsCrewMod : Script
     private int tArr1, tArr2, tArrR;
     private int exitStage;          // 0..2: camera1, poi camera2; il reporter lo accoda la state-machine
 
-    // --- SMART SPAWN ---
     private int nextVehScan;        // throttle sulla scansione dei mezzi vicini
     private int exitDoneTime;       // azzerato all'inizio della discesa
     private int driveBegin;         // inizio fase di guida
@@ -240,7 +239,7 @@ public class NewsCrewMod : Script
     /// <summary>
     /// Calcola un punto di spawn usando GET_CLOSEST_VEHICLE_NODE_WITH_HEADING,
     /// garantendo che l'arrivo avvenga su strada.
-    /// Restituisce false se non trova nulla (poi si ricade sul vecchio metodo).
+    /// Restituisce false se non trova nulla (poi si ricade su FindSpawnPoint).
     /// </summary>
     private bool FindRoadSpawn(Vector3 wreck, float baseDist, out Vector3 spawn, out float spawnHead,
         out Vector3 roadNode)
@@ -334,7 +333,7 @@ public class NewsCrewMod : Script
 
     /// <summary>
     /// Heading (0=Nord) dal punto from verso il punto to.
-    /// Formula corretta per GTA V: heading = atan2(-dx, dy).
+    /// Formula GTA V: heading = atan2(-dx, dy).
     /// N=0, E=90, S=±180, W=-90.
     /// </summary>
     private float HeadingTo(Vector3 from, Vector3 to)
@@ -344,7 +343,7 @@ public class NewsCrewMod : Script
         return (float)(Math.Atan2(-dx, dy) * 180.0 / Math.PI);
     }
 
-    // ---------------- STATO FURGONE/EQUIPAGGIO (invariante) ----------------
+    // ---------------- STATO FURGONE/EQUIPAGGIO ----------------
 
     private void Protect(Ped p)
     {
