@@ -279,9 +279,9 @@ public class NewsCrewMod : Script
 
                 OutputArgument oP = new OutputArgument();
                 OutputArgument oH = new OutputArgument();
-                bool g = Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING,
+                bool nodeFound = Function.Call<bool>(Hash.GET_CLOSEST_VEHICLE_NODE_WITH_HEADING,
                     cand.X, cand.Y, cand.Z, oP, oH, 1, 3f, 0);
-                if (!g) continue;
+                if (!nodeFound) continue;
 
                 Vector3 r = oP.GetResult<Vector3>();
                 float rHeading = oH.GetResult<float>();
